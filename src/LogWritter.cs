@@ -5,6 +5,7 @@ namespace TelmeVex
     public class LogWritter : TextWriter
     {
         string LogFilePath;
+        public override System.Text.Encoding Encoding => System.Text.Encoding.UTF8;
         public LogWritter()
         {
             LogFilePath = GetLogFilePath();

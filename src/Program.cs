@@ -6,6 +6,7 @@ using System.Management;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
+using Avalonia;
 
 using TelmeVex.Interfaces;
 using TelmeVex.DataModel;
