@@ -35,11 +35,17 @@ namespace TelmeVex.Tests
             return port;
         }
 
+        // Waits until condition holds; a file that is not there yet counts as not yet.
         public static void WaitFor(Func<bool> condition, int seconds = 30)
         {
-            for (var end = DateTime.Now.AddSeconds(seconds); !condition() && DateTime.Now < end;)
+            bool Check()
+            {
+                try { return condition(); }
+                catch (IOException) { return false; }
+            }
+            for (var end = DateTime.Now.AddSeconds(seconds); !Check() && DateTime.Now < end;)
                 Thread.Sleep(100);
-            Assert.True(condition());
+            Assert.True(Check());
         }
     }
 
