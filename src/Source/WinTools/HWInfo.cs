@@ -19,7 +19,7 @@ namespace TelmeVex.Source.WinTools
                 foreach (ManagementBaseObject card in searcher.Get())
                     return Convert.ToHexString(Encoding.UTF8.GetBytes(card["Name"]?.ToString() ?? ""));
             }
-            catch (ManagementException e)
+            catch (Exception e)
             {
                 Program.LogWritter?.WriteLine("No graphics card info: " + e.Message);
             }
