@@ -68,7 +68,8 @@ namespace TelmeVex
             Handler.SetStatus("Checking for Java runtime updates...");
             MinecraftRuntimes minecraftRuntimes = await AbstractJSONObject<MinecraftRuntimes>.FetchJsonAsync(CrystalEnv.MINECRAFT_RUNTIMES_URL);
             #pragma warning restore IL2026
-            MinecraftRuntimes.RuntimePlatform? currentRuntime = minecraftRuntimes.GetRuntimeForCurrentOS(runtimeModel);
+            MinecraftRuntimes.RuntimePlatform? currentRuntime = minecraftRuntimes.GetRuntimeForCurrentOS(runtimeModel)
+                ?? throw new Exception("No Java " + runtimeModel.JavaVersion + " runtime is offered for this system!");
             Program.LogWritter?.WriteLine("Runtime path: " + currentRuntime.FullExecPath);
             string launcherDir = CrystalEnv.GetInstallationDir(); // init launcher directory...
 
@@ -197,7 +198,7 @@ namespace TelmeVex
                     }
                     else
                     {
-                        proc.StartInfo.ArgumentList.Add("-Xdock:icon=" + Path.Combine(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory), "Resources", "application.icns"));
+                        proc.StartInfo.ArgumentList.Add("-Xdock:icon=" + Path.Combine(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(AppDomain.CurrentDomain.BaseDirectory)), "Resources", "application.icns"));
                     }
                 }
                 proc.StartInfo.ArgumentList.Add("-Dcrystal.wrapper.version=" + CrystalEnv.BOOTSTRAP_VERSION);
@@ -207,13 +208,6 @@ namespace TelmeVex
                 // install folder below.
                 proc.StartInfo.ArgumentList.Add("launcher.jar");
                 proc.StartInfo.ArgumentList.Add("ovh.crystallauncher.crystalwrapper.Main");
-                if (isVerbose)
-                {
-                    // These two tokens go to cmd, not Java, so they must follow the main class;
-                    // extra command-line arguments added after them land after pause.
-                    proc.StartInfo.ArgumentList.Add("&");
-                    proc.StartInfo.ArgumentList.Add("pause");
-                }
                 string[] args = Environment.GetCommandLineArgs();
                 if (args.Length > 1)
                 {
@@ -224,6 +218,13 @@ namespace TelmeVex
                         Program.LogWritter?.WriteLine("Added additional argument: " + args[i]);
                         proc.StartInfo.ArgumentList.Add(args[i]);
                     }
+                }
+                if (isVerbose)
+                {
+                    // These two tokens go to cmd, not Java, so they must follow the main class
+                    // and the extra command-line arguments.
+                    proc.StartInfo.ArgumentList.Add("&");
+                    proc.StartInfo.ArgumentList.Add("pause");
                 }
                 proc.StartInfo.WorkingDirectory = launcherDir;
 

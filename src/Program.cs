@@ -37,16 +37,24 @@ namespace TelmeVex
 
             LogWritter.WriteLine("Debugger?: " + Debugger.IsAttached);
 
+            var app = BuildAvaloniaApp();
             // With a debugger attached, the global handlers are registered only when
             // DEBUGGER_ERROR_HANDLING_TEST is set.
             if (!Debugger.IsAttached || CrystalEnv.DEBUGGER_ERROR_HANDLING_TEST)
             {
                 AppDomain.CurrentDomain.UnhandledException += GlobalExceptionHandler;
                 System.Threading.Tasks.TaskScheduler.UnobservedTaskException += TaskExceptionHandler;
+                // The runtime ends the process after any unhandled exception, so those on the UI
+                // thread are handled there, once it is set up, and the UI stays up to show them.
+                app.AfterSetup(_ => Avalonia.Threading.Dispatcher.UIThread.UnhandledException += (sender, e) =>
+                {
+                    e.Handled = true;
+                    GlobalExceptionHandler(sender, new UnhandledExceptionEventArgs(e.Exception, false));
+                });
             }
             
             //      Run the application
-            BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+            app.StartWithClassicDesktopLifetime(args);
         }
 
         public static Avalonia.AppBuilder BuildAvaloniaApp() => Avalonia.AppBuilder.Configure<App>()
@@ -81,7 +89,10 @@ namespace TelmeVex
                 Handler.OnError(new System.Exception(e.ExceptionObject.ToString()));
             }
 
-            //  If there's a handler, the UI takes care of things
+            //  If there's a handler, the UI takes care of things; another thread waits here, as the
+            //  runtime ends the process once this returns, until the error view's Close exits.
+            if (!Avalonia.Threading.Dispatcher.UIThread.CheckAccess())
+                System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
         }
 
         /// <summary>

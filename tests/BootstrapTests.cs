@@ -14,6 +14,7 @@ namespace TelmeVex.Tests
         private readonly string Home = Directory.CreateTempSubdirectory("telmevex-e2e").FullName;
         private string InstallDir => Path.Combine(Home, ".config", "Crystal-Launcher");
         private readonly List<Process> Processes = new();
+        private string ProgramSearchPath = Environment.GetEnvironmentVariable("PATH")!;
 
         private string StartServer(int minVersion)
         {
@@ -43,6 +44,7 @@ namespace TelmeVex.Tests
             info.Environment["HOME"] = Home;
             info.Environment["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
             info.Environment["CL_ENVIRONMENT_URL"] = serverUrl + "environment.json";
+            info.Environment["PATH"] = ProgramSearchPath;
             Process program = Process.Start(info)!;
             Processes.Add(program);
             return program;
@@ -89,6 +91,22 @@ namespace TelmeVex.Tests
             Assert.Contains("Outdated bootstrap version! \n\nPlease visit " + url + "download", Log);
             Assert.False(Directory.Exists(Path.Combine(InstallDir, "Downloads")));
             Assert.Equal("stale", File.ReadAllText(Path.Combine(InstallDir, "launcher.jar")));
+        }
+
+        [Fact]
+        public void ErrorInTheErrorView_ShowsThereAndTheProgramStaysUp()
+        {
+            ProgramSearchPath = Home;   // no xdg-open for "Open log file"
+            Process program = StartProgram($"http://127.0.0.1:{TestEnv.FreePort()}/");
+            TestEnv.WaitFor(() => Log.Contains("Exception:"));
+            Thread.Sleep(1000);         // the window grows to the error view
+
+            var search = Process.Start(new ProcessStartInfo("xdotool", ["search", "--sync", "--pid", program.Id.ToString(), "--name", "Crystal Launcher Updater"]) { RedirectStandardOutput = true })!;
+            string window = search.StandardOutput.ReadLine()!;
+            Process.Start("xdotool", ["mousemove", "--window", window, "335", "211", "click", "1"]).WaitForExit();
+
+            TestEnv.WaitFor(() => Log.Contains("Exception:\nException has been thrown by the target of an invocation.\n-- An error occurred trying to start process 'xdg-open'"));
+            Assert.False(program.HasExited);
         }
 
         public void Dispose()
