@@ -144,8 +144,8 @@ namespace TelmeVex
             }
             // run actual launcher 2nd stage!
             // first download file!!
-            string launcherPath2 = Path.Combine(launcherDir, "launcher.jar");
-            if (!await FileDownloader.DownloadFileWithProgressAsync(runtimeModel.DownloadUrl, launcherPath2, runtimeModel.Sha256Sum, Handler))
+            string launcherJarPath = Path.Combine(launcherDir, "launcher.jar");
+            if (!await FileDownloader.DownloadFileWithProgressAsync(runtimeModel.DownloadUrl, launcherJarPath, runtimeModel.Sha256Sum, Handler))
             {
                 throw new Exception("Unable to download 2nd stage launcher jar!");
             }

@@ -40,7 +40,7 @@ namespace TelmeVex
 
             // Every Write call gets its own timestamp, so splitting one line across several Write
             // calls puts a timestamp in the middle of the line.
-            string strLog2 = "[" + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + "] " + strLog;
+            string timestampedLog = "[" + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + "] " + strLog;
             try
             {
                 // The file is opened and closed on each call, which keeps no handle open between
@@ -57,7 +57,7 @@ namespace TelmeVex
                 }
 
                 using StreamWriter sw = new(fs);
-                sw.Write(strLog2);
+                sw.Write(timestampedLog);
                 sw.Close();
             }
             catch (Exception e)
