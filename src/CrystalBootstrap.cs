@@ -68,7 +68,7 @@ namespace TelmeVex
             Handler.SetStatus("Checking for Java runtime updates...");
             MinecraftRuntimes minecraftRuntimes = await AbstractJSONObject<MinecraftRuntimes>.FetchJsonAsync(CrystalEnv.MINECRAFT_RUNTIMES_URL);
             #pragma warning restore IL2026
-            MinecraftRuntimes.RuntimePlatform? currentRuntime = minecraftRuntimes.GetRuntimeForCurrentOS(runtimeModel)
+            MinecraftRuntimes.RuntimePlatform currentRuntime = minecraftRuntimes.GetRuntimeForCurrentOS(runtimeModel)
                 ?? throw new Exception("No Java " + runtimeModel.JavaVersion + " runtime is offered for this system!");
             Program.LogWritter?.WriteLine("Runtime path: " + currentRuntime.FullExecPath);
             string launcherDir = CrystalEnv.GetInstallationDir(); // init launcher directory...
@@ -151,9 +151,8 @@ namespace TelmeVex
             }
             Handler.SetStatus("Starting launcher stage 2...");
             {
-                string? verbose = Environment.GetEnvironmentVariable("CL_VERBOSE");
                 // Verbose only when CL_VERBOSE is exactly "1".
-                bool isVerbose = verbose != null && verbose == "1";
+                bool isVerbose = Environment.GetEnvironmentVariable("CL_VERBOSE") == "1";
 
 
                 using Process proc = new();
